@@ -77,7 +77,7 @@ namespace Com.OBLENIX
 			this.namedValues = namedValues;
 			System.Guid guid = typeof (Microsoft.WindowsMediaServices.Interop.IWMSEventLog).GUID;
 			object instance = null;
-			serverContext.GetAndQueryIUnknownValue("WMS_SERVER_EVENT_LOG", 17, ref guid, out instance, 0);
+			serverContext.GetAndQueryIUnknownValue("WMS_SERVER_EVENT_LOG", 17, ref guid, ref instance, 0);
 			this.eventLog = (Microsoft.WindowsMediaServices.Interop.IWMSEventLog)instance;
 			eventLog.LogEvent(namedValues, Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL, 0, "授权代理插件成功初始化！");
 		}
@@ -373,11 +373,11 @@ namespace Com.OBLENIX
 				PublishPoint gp = null;
 				if (isTrail)
 				{
-					gp = configManager.QueryPublishPointConfig(publishingPoint, EDITION.TRAIL);
+					gp = configManager.QueryPublishPointConfig(publishingPoint, 2);
 				}
 				else 
 				{
-					gp = configManager.QueryPublishPointConfig(publishingPoint);
+					gp = configManager.QueryPublishPointConfig(publishingPoint, 0);
 				}
 				Com.OBLENIX.Config.AuthorAgent pubConf = gp.AuthorAgent;
 				if (pubConf == null) 

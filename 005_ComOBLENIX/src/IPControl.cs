@@ -20,13 +20,13 @@ namespace Com.OBLENIX
 		/// Never null after construction; the constructor rejects null, so Permit reads it without
 		/// checking.
 		/// </summary>
-		private IPLimit limit;
+		private Config.IPLimit limit;
 
 		/// <summary>
 		/// 构造函数
 		/// </summary>
 		/// <param name="limit">IP播放限制配置</param>
-		public IPControl(IPLimit limit)
+		public IPControl(Config.IPLimit limit)
 		{
 			if(limit == null)
 			{

@@ -175,7 +175,7 @@ namespace Com.OBLENIX {
                 try {
                     // If this lookup throws, userID stays 0 and the error is logged by the outer
                     // catch instead of reaching the server.
-                    pUserCtx.GetLongValue("WMS_USER_ID", 8, ref userID, 0);
+                    pUserCtx.GetLongValue("WMS_USER_ID", 8, out userID, 0);
                 } catch(Exception e) {
                     throw new Exception("无法获取会话ID，" + e.Message);
                 }

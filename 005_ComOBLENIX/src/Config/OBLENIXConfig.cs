@@ -373,3 +373,21 @@ namespace Com.OBLENIX.Config
 		}
 	}
 }
+
+namespace Com.OBLENIX.Config
+{
+	/// <summary>
+	/// ConfigManager.QueryPublishPointConfig 的最大搜索次数
+	/// </summary>
+	public class PublishPointConfigType
+	{
+		/// <summary>
+		/// 试用版只搜索前两个发布点配置
+		/// </summary>
+		public const int BASIC_AUTHEN_TRAIL_EDITION = 2;
+		/// <summary>
+		/// 搜索全部发布点配置
+		/// </summary>
+		public const int BASIC_AUTHEN = 0;
+	}
+}
