@@ -5,7 +5,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Diagnostics;
-using System.Net.NetworkInformation;
+using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
 
@@ -40,14 +40,11 @@ namespace Microsoft.WindowsMediaServices.Interop
 			get
 			{
 				WMSAvailableIPAddresses ips = new WMSAvailableIPAddresses();
-				foreach (NetworkInterface nic in NetworkInterface.GetAllNetworkInterfaces())
+				foreach (IPAddress address in Dns.GetHostAddresses(Dns.GetHostName()))
 				{
-					foreach (UnicastIPAddressInformation address in nic.GetIPProperties().UnicastAddresses)
+					if (address.AddressFamily == AddressFamily.InterNetwork)
 					{
-						if (address.Address.AddressFamily == AddressFamily.InterNetwork)
-						{
-							ips.Add(address.Address.ToString());
-						}
+						ips.Add(address.ToString());
 					}
 				}
 				return ips;
@@ -154,7 +151,7 @@ namespace Microsoft.WindowsMediaServices.Interop
 
 		private class WMSAvailableIPAddresses : List<string>, IWMSAvailableIPAddresses
 		{
-			public string this[object index] { get { return this[Convert.ToInt32(index)]; } }
+			public string this[object index] { get { return base[Convert.ToInt32(index)]; } }
 		}
 	}
 
