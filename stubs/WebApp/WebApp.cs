@@ -68,15 +68,16 @@ namespace WebApp
 				string text = query == -1 ? "" : raw.Substring(query + 1);
 				if (context.Request.HasEntityBody)
 				{
-					text += "&" + new StreamReader(context.Request.InputStream, Encoding.ASCII).ReadToEnd();
+					string body = new StreamReader(context.Request.InputStream, Encoding.ASCII).ReadToEnd();
+					text = text.Length == 0 ? body : text + "&" + body;
 				}
 				NameValueCollection parameters = HttpUtility.ParseQueryString(text, gb2312);
 				string path = query == -1 ? raw : raw.Substring(0, query);
 				string answer = Answer(path, parameters);
 				Console.WriteLine(context.Request.HttpMethod + " " + path + " " + HttpUtility.UrlDecode(text, gb2312) + " -> " + answer);
-				byte[] body = gb2312.GetBytes(answer ?? "");
+				byte[] reply = gb2312.GetBytes(answer ?? "");
 				context.Response.StatusCode = answer == null ? 404 : 200;
-				context.Response.OutputStream.Write(body, 0, body.Length);
+				context.Response.OutputStream.Write(reply, 0, reply.Length);
 				context.Response.Close();
 			}
 		}
