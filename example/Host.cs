@@ -82,7 +82,7 @@ namespace Com.OBLENIX.Example
 		/// <summary>The installer's and regasm's part, then each class's registration function.</summary>
 		public static void Install(string configFile)
 		{
-			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\OBLENIX"))
+			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\OBLENIX\"))
 			{
 				key.SetValue("ConfigFile", Path.GetFullPath(configFile));
 			}

@@ -13,17 +13,22 @@ namespace Microsoft.Web.Services2.Security.X509
 		{
 		}
 
-		/// <summary>The private key; throws when there is none or it cannot be read.</summary>
+		/// <summary>
+		/// The private key; throws when it cannot be read. A store that keeps the key apart holds it
+		/// in the machine key container named after the certificate's thumbprint.
+		/// </summary>
 		public AsymmetricAlgorithm Key
 		{
 			get
 			{
-				AsymmetricAlgorithm key = HasPrivateKey ? PrivateKey : null;
-				if (key == null)
+				if (HasPrivateKey)
 				{
-					throw new CryptographicException("The certificate's private key cannot be read.");
+					return PrivateKey;
 				}
-				return key;
+				CspParameters container = new CspParameters();
+				container.KeyContainerName = Thumbprint;
+				container.Flags = CspProviderFlags.UseMachineKeyStore | CspProviderFlags.UseExistingKey;
+				return new RSACryptoServiceProvider(container);
 			}
 		}
 	}
