@@ -73,7 +73,7 @@ namespace WebApp
 				}
 				NameValueCollection parameters = HttpUtility.ParseQueryString(text, gb2312);
 				string path = query == -1 ? raw : raw.Substring(0, query);
-				string answer = Answer(path, parameters);
+				string answer = this.answer(path, parameters);
 				Console.WriteLine(context.Request.HttpMethod + " " + path + " " + HttpUtility.UrlDecode(text, gb2312) + " -> " + answer);
 				byte[] reply = gb2312.GetBytes(answer ?? "");
 				context.Response.StatusCode = answer == null ? 404 : 200;
@@ -83,7 +83,7 @@ namespace WebApp
 		}
 
 		/// <summary>The answer to one request, or null for an unknown path.</summary>
-		public string Answer(string path, NameValueCollection parameters)
+		private string answer(string path, NameValueCollection parameters)
 		{
 			switch (path.ToLower())
 			{

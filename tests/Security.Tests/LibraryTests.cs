@@ -20,7 +20,8 @@ namespace Com.OBLENIX.Tests
 
 		static LibraryTests()
 		{
-			string unused = TestEnvironment.Dir;
+			// Installs the plug-ins and starts the web program stand-in before any test here runs.
+			Assert.NotNull(TestEnvironment.Dir);
 		}
 
 		[Fact]
