@@ -182,6 +182,7 @@ namespace Com.OBLENIX.Example
 		{
 			Request request = new Request();
 			string credentials = "";
+			request.User.SetValue("WMS_USER_AGENT", "");
 			foreach (string word in extra)
 			{
 				int equals = word.IndexOf('=');
@@ -191,7 +192,12 @@ namespace Com.OBLENIX.Example
 				}
 				else
 				{
-					request.Command.Request.SetValue(word.Substring(0, equals), new WMSHeaderLine(word.Substring(equals + 1)));
+					string header = word.Substring(0, equals), value = word.Substring(equals + 1);
+					request.Command.Request.SetValue(header, new WMSHeaderLine(value));
+					if (header.Equals("User-Agent", StringComparison.OrdinalIgnoreCase))
+					{
+						request.User.SetValue("WMS_USER_AGENT", value);
+					}
 				}
 			}
 			// rtsp://host:port/point/file?query: the path after the host, without the query
@@ -203,7 +209,6 @@ namespace Com.OBLENIX.Example
 
 			request.User.SetValue("WMS_USER_ID", id);
 			request.User.SetValue("WMS_USER_IP_ADDRESS_STRING", ip);
-			request.User.SetValue("WMS_USER_AGENT", extra.Where(w => w.StartsWith("User-Agent=")).Select(w => w.Substring(11)).FirstOrDefault() ?? "");
 			request.User.SetValue("WMS_USER_GUID", Guid.NewGuid().ToString("B").ToUpper());
 			request.User.SetValue("WMS_USER_SERVER_IP_ADDRESS", uri.Host);
 			request.Presentation.SetValue("WMS_PRESENT_ORIGINAL_REQUEST_NAME", url);
