@@ -104,7 +104,10 @@ namespace Com.OBLENIX.Example
 			}
 		}
 
-		/// <summary>Creates a registered plug-in by the GUID its ProgID names, initializes and enables it.</summary>
+		/// <summary>
+		/// Creates a registered plug-in by the GUID its ProgID names, initializes and enables it;
+		/// null when it fails to enable.
+		/// </summary>
 		public IWMSBasicPlugin Load(string name)
 		{
 			Guid guid;
@@ -129,7 +132,16 @@ namespace Com.OBLENIX.Example
 			serverContext.SetValue("WMS_SERVER_EVENT_LOG", new WMSEventLog());
 			plugin.InitializePlugin(serverContext, new WMSNamedValues(), null);
 			int flags = 0, period = 0;
-			plugin.EnablePlugin(ref flags, ref period);
+			try
+			{
+				plugin.EnablePlugin(ref flags, ref period);
+			}
+			catch (Exception e)
+			{
+				// As on the server, a plug-in that fails to enable stays disabled and gets no calls.
+				Console.WriteLine(name + " not enabled: " + e.Message);
+				return null;
+			}
 			if (period > 0)
 			{
 				heartbeats.Add(new Timer(state => plugin.OnHeartbeat(), null, period, period));

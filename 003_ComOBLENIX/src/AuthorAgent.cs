@@ -138,6 +138,8 @@ namespace Com.OBLENIX
 					unchecked((int)0xC00D157D),
 					"插件启用错误："+e.Message
 					);
+				// 让服务器知道插件未能启用
+				throw;
 			}
 		}
 
@@ -146,9 +148,16 @@ namespace Com.OBLENIX
 		/// </summary>
 		public void DisablePlugin()
 		{
-			log.Write("插件被禁用", LOG_LEVEL.DEBUG);
-			log.Close();
-			userLog.Close();
+			// 启用失败时日志可能尚未创建
+			if (log != null)
+			{
+				log.Write("插件被禁用", LOG_LEVEL.DEBUG);
+				log.Close();
+			}
+			if (userLog != null)
+			{
+				userLog.Close();
+			}
 			config = null;
 			log = null;
 			userLog = null;
@@ -523,7 +532,8 @@ namespace Com.OBLENIX
 					string wr = webApp.Run().Trim().ToLower();
 					log.Write("["+playerId+"] Web程序返回："+wr, LOG_LEVEL.DEBUG);
 
-					bool allow = wr.IndexOf("allow") != -1;
+					// 返回须以 allow 一词开头，"not allowed" 之类的拒绝不算允许
+					bool allow = System.Text.RegularExpressions.Regex.IsMatch(wr, @"^allow\b");
 					bool hasCountTime = wr.IndexOf("counttime") != -1;
 					bool hasInnerCheck = wr.IndexOf("innercheck") != -1;
 					bool hasOuterCheck = wr.IndexOf("outercheck") != -1;
@@ -619,7 +629,14 @@ namespace Com.OBLENIX
 			}
 			catch(Exception e) 
 			{
-				log.Write("["+playerId+"] 发生错误，拒绝点播："+e.Message, LOG_LEVEL.ERROR);
+				if (log != null)
+				{
+					log.Write("["+playerId+"] 发生错误，拒绝点播："+e.Message, LOG_LEVEL.ERROR);
+				}
+				else
+				{
+					eventLog.LogEvent(namedValues, Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, unchecked((int)0xC00D157D), "插件错误："+e.Message);
+				}
 			}
 			finally 
 			{
@@ -683,7 +700,7 @@ namespace Com.OBLENIX
 			{
 				hklm.DeleteSubKey(@"SOFTWARE\Microsoft\Windows Media\Server\RegisteredPlugins\Event Notification and Authorization\{" + GUID + "}");
 				hkcr.DeleteSubKeyTree(@"CLSID\{" + GUID + "}");
-				hkcr.DeleteSubKeyTree(@"Com.OBLENIX.AuthorAgent");
+				hkcr.DeleteSubKeyTree(@"Com.OBLENIX.AuthorAgent", false);
 			}
 			catch (Exception e) 
 			{

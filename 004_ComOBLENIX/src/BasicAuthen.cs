@@ -122,19 +122,28 @@ namespace Com.OBLENIX
 			catch(Exception e)
 			{
 				this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, unchecked((int)0xC00D157D), "插件启用错误："+e.Message);
+				// 让服务器知道插件未能启用
+				throw;
 			}			
 		}
 
 		// 禁用插件
 		public void DisablePlugin()
 		{
-			// 写入日志
-			this.log.Write("插件被禁用",LOG_LEVEL.INFO);
+			// 启用失败时日志可能尚未创建
+			if(this.log != null)
+			{
+				// 写入日志
+				this.log.Write("插件被禁用",LOG_LEVEL.INFO);
 
-			// 关闭日志，避免程序关闭前最后一次日志滚动
-			// 可能导致的日志文件名重名。
-			this.log.Close();
-			this.userLog.Close();
+				// 关闭日志，避免程序关闭前最后一次日志滚动
+				// 可能导致的日志文件名重名。
+				this.log.Close();
+			}
+			if(this.userLog != null)
+			{
+				this.userLog.Close();
+			}
 			this.config = null;
 			this.log = null;
 			this.userLog = null;
@@ -321,10 +330,10 @@ namespace Com.OBLENIX
 			int				playerId = 0;			// 播放 ID
 			WMS_AUTHENTICATION_RESULT result = WMS_AUTHENTICATION_RESULT.WMS_AUTHENTICATION_DENIED;
 
-			this.log.Write("开始新的用户验证",LOG_LEVEL.INFO);
-			
 			try
 			{
+				this.log.Write("开始新的用户验证",LOG_LEVEL.INFO);
+
 				// 试用版只允许最多 50 个用户同时播放，否则拒绝服务
 				// 判断在线用户数
 				if(this.isTrail == true)
@@ -568,7 +577,8 @@ namespace Com.OBLENIX
 
 						
 						// 确定返回类型
-						bool returnAllow		= retn.IndexOf("allow")			== -1 ? false:true;
+						// 返回须以 allow 一词开头，"not allowed" 之类的拒绝不算允许
+						bool returnAllow		= System.Text.RegularExpressions.Regex.IsMatch(retn, @"^allow\b");
 						bool returnPlayTime		= retn.IndexOf("counttime")		== -1 ? false:true;
 						bool returnInnerCheck	= retn.IndexOf("innercheck")		== -1 ? false:true;
 						bool returnOuterCheck	= retn.IndexOf("outercheck")		== -1 ? false:true;
@@ -669,7 +679,14 @@ namespace Com.OBLENIX
 			}
 			catch(Exception e)
 			{
-				this.log.Write("["+playerId+"] 发生错误，拒绝点播："+e.Message,LOG_LEVEL.ERROR);
+				if(this.log != null)
+				{
+					this.log.Write("["+playerId+"] 发生错误，拒绝点播："+e.Message,LOG_LEVEL.ERROR);
+				}
+				else
+				{
+					this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, unchecked((int)0xC00D157D), "插件错误："+e.Message);
+				}
 			}
 			finally
 			{				
@@ -750,7 +767,7 @@ namespace Com.OBLENIX
 				rClsid.DeleteSubKeyTree("CLSID\\{"+GUID+"}");
 
 				// 删除早期的插件信息
-				rClsid.DeleteSubKeyTree("Com.OBLENIX.BasicAuthen");
+				rClsid.DeleteSubKeyTree("Com.OBLENIX.BasicAuthen", false);
 			}
 			catch(Exception e)
 			{

@@ -193,8 +193,12 @@ namespace Com.OBLENIX
 			{
 				throw new Exception("计时配置为空");
 			}
+			else if (this.CheckerConfig == null)
+			{
+				// 内部检查线程使用其中的 Retry
+				throw new Exception("定时检查配置为空");
+			}
 
-			// The inner thread also reads CheckerConfig.Retry, which this method does not check.
 			this.innerCheckerThread = new Thread(new ThreadStart(this.innerCheckerRun));
 			this.innerCheckerThread.Start();
 		}
@@ -218,8 +222,8 @@ namespace Com.OBLENIX
 				throw new Exception("外部定时检查配置中未包含 Web 应用程序配置");
 			}
 
-			// Any error while building the web application or starting the thread is swallowed.
-			// The caller then gets no exception and no checker.
+			// Any error while building the web application or starting the thread reaches the
+			// caller, which then knows that no checker runs.
 			try
 			{
 				checkerWebApp = new WebApplication(this.CheckerConfig.WebApp);
@@ -238,7 +242,9 @@ namespace Com.OBLENIX
 				this.outerCheckerThread.Start();
 			}
 			catch (Exception e)
-			{}
+			{
+				throw new Exception("无法启动外部定时检查，" + e.Message);
+			}
 		}
 
 		/// <summary>

@@ -78,20 +78,22 @@ namespace Com.OBLENIX
 		/// <param name="user">播放器实例</param>
 		public static void AddUser(int id, OnlineUser user)
 		{
-			if(onlineUsers == null)
+			// 只读一次列表，Destory 可能在另一线程中将其置空
+			Hashtable users = onlineUsers;
+			if(users == null)
 			{
 				throw new Exception("在线用户列表未初始化");
 			}
 			
-			lock(onlineUsers.SyncRoot)
+			lock(users.SyncRoot)
 			{
 				// A Hashtable returns null for a missing key, so a duplicate id is rejected rather
 				// than overwritten.
-				if(onlineUsers[id] != null)
+				if(users[id] != null)
 				{
 					throw new Exception("在线用户列表中存在相同ID的用户");
 				}
-				onlineUsers[id] = user;
+				users[id] = user;
 			}
 		}
 
@@ -102,15 +104,16 @@ namespace Com.OBLENIX
 		/// <returns>播放器实例</returns>
 		public static OnlineUser FindUser(int id)
 		{
-			if(onlineUsers == null)
+			Hashtable users = onlineUsers;
+			if(users == null)
 			{
 				return null;
 			}
 
 			OnlineUser user;
-			lock(onlineUsers.SyncRoot)
+			lock(users.SyncRoot)
 			{
-				user = (OnlineUser)onlineUsers[id];
+				user = (OnlineUser)users[id];
 			}
 			
 			return user;
@@ -122,11 +125,12 @@ namespace Com.OBLENIX
 		/// <param name="id">播放器实例的 PlayerID</param>
 		public static void Remove(int id)
 		{
-			if(onlineUsers != null)
+			Hashtable users = onlineUsers;
+			if(users != null)
 			{
-				lock(onlineUsers.SyncRoot)
+				lock(users.SyncRoot)
 				{
-					onlineUsers.Remove(id);
+					users.Remove(id);
 				}
 			}
 		}

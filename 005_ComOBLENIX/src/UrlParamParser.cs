@@ -21,6 +21,8 @@ namespace Com.OBLENIX
 		private CryptoUtility encrypt;
 		// 存储其它可用变量
 		private Hashtable otherParam;
+		// 本次解析中 OriginalParam 的各个参数，它们不加密
+		private ArrayList originalPairs = new ArrayList();
 
 		/// <summary>
 		/// 在解析过程中发生的可恢复错误信息
@@ -79,6 +81,7 @@ namespace Com.OBLENIX
 			string variable = null;
 			// 存储替换变量后的字符串
 			string ret = "";
+			originalPairs.Clear();
 
 			fpos = format.IndexOf("{");
 			while(fpos != -1)
@@ -161,7 +164,7 @@ namespace Com.OBLENIX
 				// Restores the ampersands that were escaped before the split, so they are
 				// encrypted or URL encoded as part of the value.
 				v = paramArr[i].Substring(pos+1).Replace("%26", "&");
-				if(encrypt != null)
+				if(encrypt != null && !originalPairs.Contains(paramArr[i]))
 				{
 					encodeParamStr += HttpUtility.UrlEncode(encrypt.Encrypt(v), encodeFormat);
 				}
@@ -374,6 +377,10 @@ namespace Com.OBLENIX
 				else if(temp.Equals("originalparam"))
 				{
 					ret = ctxTool.GetOriginalParam();
+					if(ret != null)
+					{
+						originalPairs.AddRange(ret.Split('&'));
+					}
 				}
 				else
 				{

@@ -19,7 +19,8 @@ namespace Com.OBLENIX
 
 		public bool CheckServerCert;
 
-		private int timeout;
+		// 未配置超时时使用 HttpWebRequest 的默认值 100 秒
+		private int timeout = 100000;
 		private string url;
 		private string method;
 		private string postData;
@@ -27,14 +28,14 @@ namespace Com.OBLENIX
 		private X509Certificate cert;
 
 		/// <summary>
-		/// Values of 1000 ms or less are ignored and the previous timeout is kept; the constructor
-		/// multiplies config seconds by 1000, so 1 second is dropped and 2 seconds becomes 2000 ms.
+		/// Values under 1000 ms are ignored and the previous timeout is kept; the constructor
+		/// multiplies config seconds by 1000, so 0 is dropped and 1 second becomes 1000 ms.
 		/// </summary>
 		public int Timeout
 		{
 			set
 			{
-				if(value>1000)
+				if(value>=1000)
 				{
 					this.timeout=value;
 				}

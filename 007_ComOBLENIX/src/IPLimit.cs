@@ -82,15 +82,20 @@ namespace Com.OBLENIX
             catch (System.Exception err)
             {
                 // If enabling fails before log exists, the server event log is the only place the
-                // error is reported.
+                // error is reported. Rethrowing tells the server that the plugin is not enabled.
                 eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件启用错误：" + err.Message);
+                throw;
             }
         }
 
         public void DisablePlugin()
         {
-            log.Write("插件被禁用", LOG_LEVEL.Info);
-            log.Close();
+            // log is still null when enabling failed before creating it.
+            if (log != null)
+            {
+                log.Write("插件被禁用", LOG_LEVEL.Info);
+                log.Close();
+            }
             // Clearing config and log makes the next EnablePlugin reload settings and create a
             // fresh logger.
             config = null;
@@ -287,9 +292,16 @@ namespace Com.OBLENIX
             }
             catch (System.Exception err)
             {
-                // Errors are logged only. eventResult still holds the deny code, so a failure
-                // refuses the client.
-                log.Write("发生错误：" + err.Message, LOG_LEVEL.Error);
+                // Errors are logged only, to the server event log while log is null. eventResult
+                // still holds the deny code, so a failure refuses the client.
+                if (log != null)
+                {
+                    log.Write("发生错误：" + err.Message, LOG_LEVEL.Error);
+                }
+                else
+                {
+                    eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件错误：" + err.Message);
+                }
             }
             finally
             {
@@ -345,9 +357,10 @@ namespace Com.OBLENIX
 
 				CLSIDKey.DeleteSubKeyTree(@"CLSID\{" + GUID + "}");
 
-                // Removes the ProgID key in addition to the CLSID tree. Any of these deletes fails
-                // if its key is already missing, and the message box then reports the failure.
-                CLSIDKey.DeleteSubKeyTree(@"Com.OBLENIX.IPLimit");
+                // Removes the ProgID key in addition to the CLSID tree, if it is there. The other
+                // deletes fail if their key is already missing, and the message box then reports
+                // the failure.
+                CLSIDKey.DeleteSubKeyTree(@"Com.OBLENIX.IPLimit", false);
 			}
 			catch (System.Exception e)
 			{

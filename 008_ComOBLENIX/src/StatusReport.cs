@@ -108,13 +108,14 @@ namespace Com.OBLENIX
 					// through the exception instead.
 					for (;;)
 					{
-						// The shared config is replaced before validation, so an incomplete config
-						// is left in place when the exception below is thrown.
-						config = configManager.LoadByRegister();
-						if (config.WMSPlugin == null || config.WMSPlugin.Global == null || config.WMSPlugin.Global.Log == null || config.WMSPlugin.Global.StatusReport == null)
+						// The shared config is replaced only after validation, so an incomplete
+						// config never reaches a report thread that is already running.
+						OBLENIXConfig newConfig = configManager.LoadByRegister();
+						if (newConfig.WMSPlugin == null || newConfig.WMSPlugin.Global == null || newConfig.WMSPlugin.Global.Log == null || newConfig.WMSPlugin.Global.StatusReport == null)
 						{
 							throw new Exception("配置文件错误，全局配置不完整");
 						}
+						config = newConfig;
 						//初始化日志
 						if (log == null)
 						{
@@ -159,8 +160,9 @@ namespace Com.OBLENIX
 			catch (Exception e)
 			{
 				// On failure enableFlag is not incremented, but a thread already started keeps
-				// running.
+				// running. Rethrowing tells the server that this plugin is not enabled.
 				this.eventLog.LogEvent(this.namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件启用错误："+e.Message);
+				throw;
 			}
 		}
 
@@ -357,11 +359,11 @@ namespace Com.OBLENIX
 						log.Write("使用身份验证，用户名："+report.WebApp.Username+"，密码：******，域："+report.WebApp.Domain, LOG_LEVEL.TRACE);
 					}
 					log.Write("解析自定义的 HTTP 参数", LOG_LEVEL.TRACE);
-					// The parser keeps the last crypto object it was given; a cryptoUtil set to
-					// null by a reload is not passed on here.
+					// The parser takes the current crypto object on every report, so a reload that
+					// clears or replaces cryptoUtil applies to the next report.
+					paramParser.CryptoUtility = cryptoUtil;
 					if (cryptoUtil != null)
 					{
-						paramParser.CryptoUtility = cryptoUtil;
 						log.Write("URL参数加密", LOG_LEVEL.TRACE);
 					}
 					String data = paramParser.Parse(report.WebApp.PostData);
@@ -452,7 +454,7 @@ namespace Com.OBLENIX
 				// DeleteSubKeyTree throws if the key is missing, so when the CLSID key is absent
 				// the next deletion is skipped and the error is shown.
 				classesroot.DeleteSubKeyTree(s);
-				classesroot.DeleteSubKeyTree("Com.OBLENIX.StatusReport");
+				classesroot.DeleteSubKeyTree("Com.OBLENIX.StatusReport", false);
 			}
 			catch(Exception e)
 			{

@@ -56,7 +56,7 @@ namespace Com.OBLENIX {
                 // 从注册表中删除本插件对 CLSID的注册
                 rkClass.DeleteSubKeyTree(@"CLSID\{" + GUID + "}");
                 // 从注册表中删除本插件对 ProgID的注册
-                rkClass.DeleteSubKeyTree("Com.OBLENIX.TimeCounter");
+                rkClass.DeleteSubKeyTree("Com.OBLENIX.TimeCounter", false);
             } catch(Exception ex) {
                 MessageBox.Show(ex.Message, "插件注销失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
             } finally {
@@ -125,12 +125,18 @@ namespace Com.OBLENIX {
                 this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL, 0, "播放计时插件成功启用！");
             } catch(Exception e) {
                 // Errors go to the server event log because the Logger may not have been created
-                // when the failure happened.
+                // when the failure happened. Rethrowing tells the server that the plugin is not
+                // enabled.
                 this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件启用错误：" + e.Message);
+                throw;
             }
         }
 
         public void DisablePlugin() {
+            // 启用在创建日志之前失败时，在线用户列表也未初始化
+            if(null == this.log) {
+                return;
+            }
             // 销毁在线用户列表
             this.log.Write("清理在线用户列表", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
             OnlineUserManager.Destory();
@@ -216,7 +222,11 @@ namespace Com.OBLENIX {
                     }
                 }
             } catch(Exception e) {
-                this.log.Write("发生错误：" + e.Message, LOG_LEVEL.LOG_LEVEL_ERROR);
+                if(null != this.log) {
+                    this.log.Write("发生错误：" + e.Message, LOG_LEVEL.LOG_LEVEL_ERROR);
+                } else {
+                    this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件错误：" + e.Message);
+                }
             }
         }
         #endregion

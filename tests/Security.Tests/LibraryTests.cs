@@ -142,6 +142,25 @@ namespace Com.OBLENIX.Tests
 			string encrypted = parser.Parse("u={Username}");
 			Assert.StartsWith("u=", encrypted);
 			Assert.Equal("a&b", crypto.Decrypt(HttpUtility.UrlDecode(encrypted.Substring(2).TrimEnd('&'))));
+
+			UrlParamParser original = new UrlParamParser(tool("rtsp://127.0.0.1/vod/a.wmv?x=1&y=2", null));
+			original.CryptoUtility = crypto;
+			original.OtherParam["Username"] = "a&b";
+			Assert.Equal("x=1&y=2&u=" + HttpUtility.UrlEncode(crypto.Encrypt("a&b")) + "&", original.Parse("{OriginalParam}&u={Username}"));
+		}
+
+		[Fact]
+		public void OnlineUserRefusesToStartACheckThatCannotRun()
+		{
+			OnlineUser user = new OnlineUser(5, new UrlParamParser(null));
+			user.checkerLog = new Logger(LogDir, true, "Test.", ".check");
+			user.TimerConfig = new Config.Timer();
+			Assert.Throws<Exception>(() => user.StartInnerCheck());
+			user.CheckerConfig = new Checker();
+			user.CheckerConfig.WebApp = new Config.WebApp();
+			user.CheckerConfig.WebApp.Url = "ftp://127.0.0.1/check";
+			Assert.Throws<Exception>(() => user.StartOuterCheck());
+			user.checkerLog.Close();
 		}
 
 		private static WMSContextTool tool(string url, WMSCommandContext command)
@@ -172,12 +191,12 @@ namespace Com.OBLENIX.Tests
 			Assert.Null(tool("rtsp://127.0.0.1/vod/a.wmv", null).GetHeaderLine("Cookie"));
 		}
 
-		private static WebApplication webApp(string method, string path)
+		private static WebApplication webApp(string method, string path, int timeout = 5)
 		{
 			Config.WebApp config = new Config.WebApp();
 			config.Url = "http://127.0.0.1:18091" + path;
 			config.Method = method;
-			config.Timeout = 5;
+			config.Timeout = timeout;
 			WebApplication app = new WebApplication(config);
 			app.PostData = "Username=dave&Password=pw4";
 			return app;
@@ -188,6 +207,8 @@ namespace Com.OBLENIX.Tests
 		{
 			Assert.Equal("allow", webApp("get", "/auth").Run());
 			Assert.Equal("allow", webApp("POST", "/auth").Run());
+			Assert.Equal("allow", webApp("POST", "/auth", 1).Run());
+			Assert.Equal("allow", webApp("POST", "/auth", 0).Run());
 			Assert.Contains("GET /auth Username=dave&Password=pw4 -> allow", Output);
 			Assert.Throws<Exception>(() => webApp("POST", "/none").Run());
 			Assert.Throws<ArgumentException>(() => webApp("POST", "").Url = "ftp://127.0.0.1/");

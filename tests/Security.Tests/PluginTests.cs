@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using Com.OBLENIX.Example;
 using Microsoft.Win32;
@@ -54,6 +55,7 @@ namespace Com.OBLENIX.Tests
 			Assert.Equal("2 denied by AuthorAgent", Connect(host, 2, "127.0.0.1", live + "bad", "Cookie=token=ab"));
 			Assert.Equal("3 denied by AuthorAgent", Connect(host, 3, "127.0.0.1", live + "pw4", "Cookie=other=ab"));
 			Assert.Equal("4 allowed", Connect(host, 4, "127.0.0.1", VOD, ""));
+			Assert.Equal("5 denied by AuthorAgent", Connect(host, 5, "127.0.0.1", "rtsp://127.0.0.1/live/news.wmv?Username=eve&Password=pw5", "Cookie=token=ab"));
 			host.Close();
 		}
 
@@ -65,7 +67,32 @@ namespace Com.OBLENIX.Tests
 			Assert.Equal("2 denied by BasicAuthen", Connect(host, 2, "127.0.0.1", VOD, "dave:wrong"));
 			Assert.Equal("3 denied by BasicAuthen", Connect(host, 3, "127.0.0.1", VOD, ""));
 			Assert.Equal("4 allowed", Connect(host, 4, "127.0.0.1", "rtsp://127.0.0.1/live/news.wmv", ""));
+			Assert.Equal("5 denied by BasicAuthen", Connect(host, 5, "127.0.0.1", VOD, "eve:pw5"));
 			host.Close();
+		}
+
+		[Fact]
+		public void APluginIsNotEnabledWhileItsConfigIsIncompleteAndTheRunningReportGoesOn()
+		{
+			Host host = StartHost("StatusReport");
+			string broken = Path.Combine(Dir, "broken.xml");
+			File.WriteAllText(broken, "<OBLENIXConfig xmlns=\"http://www.oblenix.com.cn/Config.xsd\"><WMSPlugin /></OBLENIXConfig>");
+			Host.Install(broken);
+			try
+			{
+				foreach (string name in new string[] { "AuthorAgent", "BasicAuthen", "IPLimit", "TimeCounter", "StatusReport" })
+				{
+					Assert.Null(host.Load(name));
+				}
+				Func<int> reports = () => Output.Split(new string[] { "POST /report " }, StringSplitOptions.None).Length;
+				int before = reports();
+				Assert.True(WaitFor(() => reports() > before, 5));
+			}
+			finally
+			{
+				Host.Install(ConfigFile);
+				host.Close();
+			}
 		}
 
 		[Fact]

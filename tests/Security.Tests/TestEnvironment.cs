@@ -28,7 +28,8 @@ namespace Com.OBLENIX.Tests
 			File.WriteAllText(ConfigFile, File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Test.xml"))
 				.Replace("c:Path=\"logs\"", "c:Path=\"" + LogDir + "\""));
 			File.WriteAllLines(UsersFile, new string[] {
-				"alice secret allow counttime", "bob builder allow innercheck[1]", "carol pw allow outercheck", "dave pw4 allow" });
+				"alice secret allow counttime", "bob builder allow innercheck[1]", "carol pw allow outercheck", "dave pw4 allow",
+				"eve pw5 deny: not allowed" });
 			Console.SetOut(TextWriter.Synchronized(output));
 			Example.Host.Install(ConfigFile);
 			new WebApp.WebAppStub(18091, UsersFile).Start();

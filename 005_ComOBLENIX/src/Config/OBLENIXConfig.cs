@@ -74,6 +74,7 @@ namespace Com.OBLENIX.Config
 				RegistryKey rootKey = Registry.LocalMachine;
 				RegistryKey subKey = rootKey.OpenSubKey("SOFTWARE\\OBLENIX\\");
 				filename = (string)subKey.GetValue("ConfigFile");
+				subKey.Close();
 			}
 			catch(Exception)
 			{
