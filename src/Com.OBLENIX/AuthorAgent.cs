@@ -114,11 +114,11 @@ namespace Com.OBLENIX
 				int interval = config.WMSPlugin.Global.UpdateInterval;
 				if (interval > 0) 
 				{
-					log.Write("配置自动更新间隔："+interval+" 秒", LOG_LEVEL.DEBUG);
+					log.Write("配置自动更新间隔："+interval+" 秒", LOG_LEVEL.INFO);
 				}
 				else 
 				{
-					log.Write("配置自动更新已禁用", LOG_LEVEL.DEBUG);
+					log.Write("配置自动更新已禁用", LOG_LEVEL.INFO);
 				}
 
 				lHeartbeatPeriod = interval*1000;
@@ -151,7 +151,7 @@ namespace Com.OBLENIX
 			// 启用失败时日志可能尚未创建
 			if (log != null)
 			{
-				log.Write("插件被禁用", LOG_LEVEL.DEBUG);
+				log.Write("插件被禁用", LOG_LEVEL.INFO);
 				log.Close();
 			}
 			if (userLog != null)
@@ -176,7 +176,7 @@ namespace Com.OBLENIX
 		{
 			try 
 			{
-				log.Write("刷新配置文件", LOG_LEVEL.DEBUG);
+				log.Write("刷新配置文件", LOG_LEVEL.INFO);
 				this.updateRegister();
 				this.updateConfig();
 			}
@@ -215,9 +215,9 @@ namespace Com.OBLENIX
 				log.LogLevel = (LOG_LEVEL)(config.WMSPlugin.Global.Log.Level);
 				log.WMSEventLog = this.eventLog;
 				log.WMSNamedValues = this.namedValues;
-				log.Write("插件已初始化并启用", LOG_LEVEL.DEBUG);
-				log.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.DEBUG);
-				log.Write("日志级别："+log.LogLevel, LOG_LEVEL.DEBUG);
+				log.Write("插件已初始化并启用", LOG_LEVEL.INFO);
+				log.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.INFO);
+				log.Write("日志级别："+log.LogLevel, LOG_LEVEL.INFO);
 			}
 
 			if (userLog == null) 
@@ -231,15 +231,15 @@ namespace Com.OBLENIX
 				userLog.LogLevel = (LOG_LEVEL)(config.WMSPlugin.Global.Log.Level);
 				userLog.WMSEventLog = this.eventLog;
 				userLog.WMSNamedValues = this.namedValues;
-				userLog.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.DEBUG);
-				userLog.Write("日志级别："+log.LogLevel, LOG_LEVEL.DEBUG);
+				userLog.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.INFO);
+				userLog.Write("日志级别："+log.LogLevel, LOG_LEVEL.INFO);
 			}
 
 			if (isAdvanced || isLicense)
 			{
 				if (config.WMSPlugin.Global.Certificate != null && config.WMSPlugin.Global.Certificate.Require)
 				{
-					log.Write("初始化SSL客户端证书", LOG_LEVEL.DEBUG);
+					log.Write("初始化SSL客户端证书", LOG_LEVEL.INFO);
 					try 
 					{
 						cert = CertificateLoader.Load(config.WMSPlugin.Global.Certificate.File, config.WMSPlugin.Global.Certificate.Format);
@@ -257,7 +257,7 @@ namespace Com.OBLENIX
 
 				if (config.WMSPlugin.Global.Encrypt != null && config.WMSPlugin.Global.Encrypt.Enable)
 				{
-					log.Write("初始化URL参数加密设置", LOG_LEVEL.DEBUG);
+					log.Write("初始化URL参数加密设置", LOG_LEVEL.INFO);
 					try 
 					{
 						cryptoUtil = new CryptoUtility(
@@ -312,7 +312,7 @@ namespace Com.OBLENIX
 			// WMS授权操作
 			try 
 			{
-				log.Write("开始新的用户授权", LOG_LEVEL.DEBUG);
+				log.Write("开始新的用户授权", LOG_LEVEL.INFO);
 
 				if (isTrail && new WMSServerAPI().Players.Count > 50) 
 				{
@@ -327,7 +327,7 @@ namespace Com.OBLENIX
 				try 
 				{
 					playerId = ct.GetPlayerId();
-					log.Write("会话ID："+playerId, LOG_LEVEL.DEBUG);
+					log.Write("会话ID："+playerId, LOG_LEVEL.INFO);
 				} 
 				catch (Exception e)
 				{
@@ -338,7 +338,7 @@ namespace Com.OBLENIX
 				try
 				{
 					clientIp = ct.GetClientIP();
-					log.Write("["+playerId+"] 客户端IP："+clientIp, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 客户端IP："+clientIp, LOG_LEVEL.INFO);
 				}
 				catch(Exception e)
 				{
@@ -349,7 +349,7 @@ namespace Com.OBLENIX
 				try 
 				{
 					publishingPoint = ct.GetPublishPoint();
-					log.Write("["+playerId+"] 发布点："+publishingPoint, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 发布点："+publishingPoint, LOG_LEVEL.INFO);
 				}
 				catch (Exception e) 
 				{
@@ -361,7 +361,7 @@ namespace Com.OBLENIX
 				try 
 				{
 					mediaUrl = ct.GetMediaUrl();
-					log.Write("["+playerId+"] 点播URL："+mediaUrl, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 点播URL："+mediaUrl, LOG_LEVEL.INFO);
 				} 
 				catch(Exception) 
 				{
@@ -378,7 +378,7 @@ namespace Com.OBLENIX
 				}
 
 				// 获取发布点的配置信息
-				log.Write("["+playerId+"] 获取发布点配置", LOG_LEVEL.DEBUG);
+				log.Write("["+playerId+"] 获取发布点配置", LOG_LEVEL.INFO);
 				PublishPoint gp = null;
 				if (isTrail)
 				{
@@ -406,13 +406,13 @@ namespace Com.OBLENIX
 				// 再启动播放，要求Cookie将失效。
 				if (pubConf.CookieAuthen) 
 				{
-					log.Write("["+playerId+"] 使用Cookie验证", LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 使用Cookie验证", LOG_LEVEL.INFO);
 					string header = ct.GetHeaderLine("Cookie");
 					if (header == null) 
 					{
 						throw new Exception("客户端未发送Cookie");
 					}
-					log.Write("["+playerId+"] Cookie："+header, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] Cookie："+header, LOG_LEVEL.INFO);
 					// 检查发送的安全令牌（Cookie项）
 					string cookieName = pubConf.SecureCookie;
 					if (cookieName == null)
@@ -428,11 +428,11 @@ namespace Com.OBLENIX
 				// 防下载检测
 				if (pubConf.AntiDown)
 				{
-					log.Write("["+playerId+"] 防下载检测", LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 防下载检测", LOG_LEVEL.INFO);
 					AntiDownloadChecker adc = new AntiDownloadChecker(ct);
 					if (adc.Check())
 					{
-						log.Write("["+playerId+"] 合法播放器", LOG_LEVEL.DEBUG);
+						log.Write("["+playerId+"] 合法播放器", LOG_LEVEL.INFO);
 					}
 					else 
 					{
@@ -443,7 +443,7 @@ namespace Com.OBLENIX
 				// 检查IP限制
 				if (pubConf.UseIPLimit) 
 				{
-					log.Write("["+playerId+"] 检测是否符合IP限制", LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 检测是否符合IP限制", LOG_LEVEL.INFO);
 					if (gp.IPLimit == null)
 					{
 						throw new Exception("发布点的IP限制项<IPLimit>为空");
@@ -451,7 +451,7 @@ namespace Com.OBLENIX
 					IPControl ipCtrl = new IPControl(gp.IPLimit);
 					if (ipCtrl.Permit(clientIp)) 
 					{
-						log.Write("["+playerId+"] 允许连接，"+ipCtrl.Info, LOG_LEVEL.DEBUG);
+						log.Write("["+playerId+"] 允许连接，"+ipCtrl.Info, LOG_LEVEL.INFO);
 					}
 					else 
 					{
@@ -479,13 +479,13 @@ namespace Com.OBLENIX
 					// -----------------------------------------
 
 					// 将参数转储到 HASHTABLE
-					log.Write("["+playerId+"] 解析自定义的 HTTP 参数", LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 解析自定义的 HTTP 参数", LOG_LEVEL.INFO);
 					UrlParamParser u = new UrlParamParser(ct);
 					if (cryptoUtil != null) 
 					{
 						if (isAdvanced || isLicense) 
 						{
-							log.Write("["+playerId+"] URL参数加密", LOG_LEVEL.DEBUG);
+							log.Write("["+playerId+"] URL参数加密", LOG_LEVEL.INFO);
 							u.CryptoUtility = cryptoUtil;
 						}
 					}
@@ -498,8 +498,8 @@ namespace Com.OBLENIX
 						}
 						u.ClearPrompt();
 					}
-					log.Write("["+playerId+"] 提交 Web 程序："+pubConf.WebApp.Url, LOG_LEVEL.DEBUG);
-					log.Write("["+playerId+"] 提交方法："+pubConf.WebApp.Method+"，数据：\r\n"+postData, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 提交 Web 程序："+pubConf.WebApp.Url, LOG_LEVEL.INFO);
+					log.Write("["+playerId+"] 提交方法："+pubConf.WebApp.Method+"，数据：\r\n"+postData, LOG_LEVEL.INFO);
 
 					// 提交代理网页服务器进行验证
 					WebApplication webApp = new WebApplication(gp.AuthorAgent.WebApp);
@@ -509,7 +509,7 @@ namespace Com.OBLENIX
 					{
 						if (isAdvanced || isLicense)
 						{
-							log.Write("["+playerId+"] 使用客户端证书："+config.WMSPlugin.Global.Certificate.File, LOG_LEVEL.DEBUG);
+							log.Write("["+playerId+"] 使用客户端证书："+config.WMSPlugin.Global.Certificate.File, LOG_LEVEL.INFO);
 							webApp.ClientCertificate = cert;
 						}
 					}
@@ -517,7 +517,7 @@ namespace Com.OBLENIX
 					if (pubConf.WebApp.Username != null
 						&& !pubConf.WebApp.Username.Equals(""))
 					{
-						log.Write("["+playerId+"] 使用身份验证，用户名："+pubConf.WebApp.Username+"，密码：******，域："+pubConf.WebApp.Domain, LOG_LEVEL.DEBUG);
+						log.Write("["+playerId+"] 使用身份验证，用户名："+pubConf.WebApp.Username+"，密码：******，域："+pubConf.WebApp.Domain, LOG_LEVEL.INFO);
 					}
 
 					// 服务器证书拒绝
@@ -530,7 +530,7 @@ namespace Com.OBLENIX
 
 					// 执行HTTP操作获取执行结果
 					string wr = webApp.Run().Trim().ToLower();
-					log.Write("["+playerId+"] Web程序返回："+wr, LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] Web程序返回："+wr, LOG_LEVEL.INFO);
 
 					// 返回须以 allow 一词开头，"not allowed" 之类的拒绝不算允许
 					bool allow = System.Text.RegularExpressions.Regex.IsMatch(wr, @"^allow\b");
@@ -574,14 +574,14 @@ namespace Com.OBLENIX
 
 								if (hasCountTime)
 								{
-									log.Write("["+playerId+"] 需要播放计时", LOG_LEVEL.DEBUG);
+									log.Write("["+playerId+"] 需要播放计时", LOG_LEVEL.INFO);
 									// 必须在OnMediaCompleted和OnMediaError提交参数
 									u1.MustSubmit = true;
 								}
 
 								if (hasInnerCheck)
 								{
-									log.Write("["+playerId+"] 需要内部定时检查", LOG_LEVEL.DEBUG);
+									log.Write("["+playerId+"] 需要内部定时检查", LOG_LEVEL.INFO);
 									// 内部定时提交
 									int s = wr.IndexOf('[');
 									int e = wr.IndexOf(']');
@@ -606,13 +606,13 @@ namespace Com.OBLENIX
 
 								if (hasOuterCheck)
 								{
-									log.Write("["+playerId+"] 需要外部定时检查", LOG_LEVEL.DEBUG);
+									log.Write("["+playerId+"] 需要外部定时检查", LOG_LEVEL.INFO);
 									// 外部定时提交
 									u1.StartOuterCheck();
 								}
 							}
 						}
-						log.Write("["+playerId+"] 允许点播", LOG_LEVEL.DEBUG);
+						log.Write("["+playerId+"] 允许点播", LOG_LEVEL.INFO);
 						result = 0x0;
 					}
 					else 
@@ -622,7 +622,7 @@ namespace Com.OBLENIX
 				}
 				else 
 				{
-					log.Write("["+playerId+"] 未启用Web授权，允许点播", LOG_LEVEL.DEBUG);
+					log.Write("["+playerId+"] 未启用Web授权，允许点播", LOG_LEVEL.INFO);
 					result = 0x0;
 				}
 

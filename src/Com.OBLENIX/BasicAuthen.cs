@@ -99,10 +99,10 @@ namespace Com.OBLENIX
 
 				if(this.isTrail == true)
 				{
-					this.log.Write("---------------------------------------------",LOG_LEVEL.PROMPT);
-					this.log.Write("试用版本，如果您支持本软件，请注册！",			LOG_LEVEL.PROMPT);
-					this.log.Write("注册方法请查看帮助或登录：http://www.vodplugin.example",LOG_LEVEL.PROMPT);					
-					this.log.Write("---------------------------------------------",LOG_LEVEL.PROMPT);
+					this.log.Write("---------------------------------------------",LOG_LEVEL.WARNING);
+					this.log.Write("试用版本，如果您支持本软件，请注册！",			LOG_LEVEL.WARNING);
+					this.log.Write("注册方法请查看帮助或登录：http://www.vodplugin.example",LOG_LEVEL.WARNING);					
+					this.log.Write("---------------------------------------------",LOG_LEVEL.WARNING);
 				}
 				// 查找更新时间
 				int interval = this.config.WMSPlugin.Global.UpdateInterval;
@@ -239,7 +239,7 @@ namespace Com.OBLENIX
 					catch(Exception e)
 					{
 						this.cert = null;
-						this.log.Write("客户端证书初始化失败，请检查配置，"+e.Message,LOG_LEVEL.PROMPT);
+						this.log.Write("客户端证书初始化失败，请检查配置，"+e.Message,LOG_LEVEL.WARNING);
 					}
 				}
 				else
@@ -258,7 +258,7 @@ namespace Com.OBLENIX
 					catch(Exception e)
 					{
 						this.cryptoUtil = null;
-						this.log.Write("URL参数加密设置初始化失败，请检查配置，"+e.Message,LOG_LEVEL.PROMPT);
+						this.log.Write("URL参数加密设置初始化失败，请检查配置，"+e.Message,LOG_LEVEL.WARNING);
 					}
 				}
 				else
@@ -484,7 +484,7 @@ namespace Com.OBLENIX
 					}
 					else
 					{
-						this.log.Write("["+playerId+"] 拒绝连接，" + control.Info,LOG_LEVEL.PROMPT);
+						this.log.Write("["+playerId+"] 拒绝连接，" + control.Info,LOG_LEVEL.WARNING);
 						throw new Exception("不符合IP限制");
 					}
 				}
@@ -537,7 +537,7 @@ namespace Com.OBLENIX
 							// 记录解析提示信息
 							foreach(object m in parser.PromptInfo)
 							{
-								this.log.Write("["+playerId+"] 解析提示："+m.ToString(),LOG_LEVEL.PROMPT);
+								this.log.Write("["+playerId+"] 解析提示："+m.ToString(),LOG_LEVEL.WARNING);
 							}
 							parser.ClearPrompt();
 						}
@@ -591,7 +591,7 @@ namespace Com.OBLENIX
 								// 普及版不支持播放计时和定时检查
 								if(this.isTrade == true)
 								{
-									this.log.Write("普及版不支持播放计时和定时检查！", LOG_LEVEL.PROMPT);
+									this.log.Write("普及版不支持播放计时和定时检查！", LOG_LEVEL.WARNING);
 								}
 								else
 								{
@@ -668,7 +668,7 @@ namespace Com.OBLENIX
 						}
 						else							// 拒绝点播
 						{							
-							this.log.Write("["+playerId+"] 拒绝点播",LOG_LEVEL.PROMPT);							
+							this.log.Write("["+playerId+"] 拒绝点播",LOG_LEVEL.WARNING);							
 						}
 					}
 					else

@@ -44,11 +44,7 @@ namespace Com.OBLENIX
 		/// <summary>
 		/// 错误
 		/// </summary>
-		ERROR = 3,
-		// The names the plug-ins write, as aliases of the three levels
-		DEBUG = INFO, Info = INFO, TRACE = INFO, LOG_LEVEL_INFORMATIONAL = INFO,
-		PROMPT = WARNING, Warn = WARNING, WARN = WARNING,
-		Error = ERROR, LOG_LEVEL_ERROR = ERROR
+		ERROR = 3
 	}
 
 	/// <summary>

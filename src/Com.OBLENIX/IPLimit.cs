@@ -60,19 +60,19 @@ namespace Com.OBLENIX
                 updateConfig();
                 if (isTrail)
                 {
-                    log.Write("---------------------------------------------", LOG_LEVEL.Warn);
-                    log.Write("试用版本，如果您支持本软件，请注册！", LOG_LEVEL.Warn);
-                    log.Write("注册方法请查看帮助或登录：http://www.media-plugin.example", LOG_LEVEL.Warn);
-                    log.Write("---------------------------------------------", LOG_LEVEL.Warn);
+                    log.Write("---------------------------------------------", LOG_LEVEL.WARNING);
+                    log.Write("试用版本，如果您支持本软件，请注册！", LOG_LEVEL.WARNING);
+                    log.Write("注册方法请查看帮助或登录：http://www.media-plugin.example", LOG_LEVEL.WARNING);
+                    log.Write("---------------------------------------------", LOG_LEVEL.WARNING);
                 }
                 int updateInterval = config.WMSPlugin.Global.UpdateInterval;
                 if (updateInterval > 0)
                 {
-                    log.Write("配置自动更新间隔：" + updateInterval + "秒", LOG_LEVEL.Info);
+                    log.Write("配置自动更新间隔：" + updateInterval + "秒", LOG_LEVEL.INFO);
                 }
                 else
                 {
-                    log.Write("配置自动更新已禁用", LOG_LEVEL.Info);
+                    log.Write("配置自动更新已禁用", LOG_LEVEL.INFO);
                 }
                 // WMS expects the heartbeat period in milliseconds, so 30 seconds gives 30000. A
                 // value of 0 or less disables heartbeats and with them the config reload.
@@ -93,7 +93,7 @@ namespace Com.OBLENIX
             // log is still null when enabling failed before creating it.
             if (log != null)
             {
-                log.Write("插件被禁用", LOG_LEVEL.Info);
+                log.Write("插件被禁用", LOG_LEVEL.INFO);
                 log.Close();
             }
             // Clearing config and log makes the next EnablePlugin reload settings and create a
@@ -111,7 +111,7 @@ namespace Com.OBLENIX
         {
             try
             {
-                log.Write("刷新配置文件", LOG_LEVEL.Info);
+                log.Write("刷新配置文件", LOG_LEVEL.INFO);
                 // The license state is re-read on every heartbeat, so a registration change
                 // applies without restarting the plugin.
                 updateRegister();
@@ -146,9 +146,9 @@ namespace Com.OBLENIX
                 log.WMSEventLog = eventLog;
                 log.WMSNamedValues = namedValues;
 
-                log.Write("插件已初始化并启用", LOG_LEVEL.Info);
-                log.Write("自动新日志触发值：" + log.RollSize + " Byte", LOG_LEVEL.Info);
-                log.Write("日志级别：" + log.LogLevel, LOG_LEVEL.Info);
+                log.Write("插件已初始化并启用", LOG_LEVEL.INFO);
+                log.Write("自动新日志触发值：" + log.RollSize + " Byte", LOG_LEVEL.INFO);
+                log.Write("日志级别：" + log.LogLevel, LOG_LEVEL.INFO);
             }
         }
         private void updateRegister()
@@ -201,7 +201,7 @@ namespace Com.OBLENIX
                 try
                 {
                     playerId = context.GetPlayerId();
-                    log.Write("会话ID：" + playerId, LOG_LEVEL.Info);
+                    log.Write("会话ID：" + playerId, LOG_LEVEL.INFO);
                 }
                 catch (System.Exception err)
                 {
@@ -212,7 +212,7 @@ namespace Com.OBLENIX
                 try
                 {
                     clientIP = context.GetClientIP();
-                    log.Write("[" + playerId + "] 客户端IP：" + clientIP, LOG_LEVEL.Info);
+                    log.Write("[" + playerId + "] 客户端IP：" + clientIP, LOG_LEVEL.INFO);
                 }
                 catch (System.Exception err)
                 {
@@ -223,7 +223,7 @@ namespace Com.OBLENIX
                 try
                 {
                     publishPoint = context.GetPublishPoint();
-                    log.Write("[" + playerId + "] 发布点：" + publishPoint, LOG_LEVEL.Info);
+                    log.Write("[" + playerId + "] 发布点：" + publishPoint, LOG_LEVEL.INFO);
                 }
                 catch(System.Exception err)
                 {
@@ -235,7 +235,7 @@ namespace Com.OBLENIX
                 try
                 {
                     mediaUrl = context.GetMediaUrl();
-                    log.Write("[" + playerId + "] 点播URL：" + mediaUrl, LOG_LEVEL.Info);
+                    log.Write("[" + playerId + "] 点播URL：" + mediaUrl, LOG_LEVEL.INFO);
                 }
                 catch (System.Exception)
                 {
@@ -281,12 +281,12 @@ namespace Com.OBLENIX
                 IPControl ipControl = new IPControl(config);
                 if (ipControl.Permit(clientIP))
                 { // 允许 用户访问
-                    log.Write("[" + playerId + "] 允许连接，" + ipControl.Info, LOG_LEVEL.Info);
+                    log.Write("[" + playerId + "] 允许连接，" + ipControl.Info, LOG_LEVEL.INFO);
                     eventResult = 0;
                 }
                 else
                 { // 拒绝 用户访问
-                    log.Write("[" + playerId + "] 拒绝连接，" + ipControl.Info, LOG_LEVEL.Warn);
+                    log.Write("[" + playerId + "] 拒绝连接，" + ipControl.Info, LOG_LEVEL.WARNING);
                     eventResult = -2147024891;
                 }
             }
@@ -296,7 +296,7 @@ namespace Com.OBLENIX
                 // still holds the deny code, so a failure refuses the client.
                 if (log != null)
                 {
-                    log.Write("发生错误：" + err.Message, LOG_LEVEL.Error);
+                    log.Write("发生错误：" + err.Message, LOG_LEVEL.ERROR);
                 }
                 else
                 {

@@ -124,20 +124,20 @@ namespace Com.OBLENIX
 							log.LogLevel = (LOG_LEVEL) config.WMSPlugin.Global.Log.Level;
 							log.WMSEventLog = this.eventLog;
 							log.WMSNamedValues = this.namedValues;
-							log.Write("插件已初始化并启用", LOG_LEVEL.TRACE);
-							log.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.TRACE);
-							log.Write("日志级别："+log.LogLevel, LOG_LEVEL.TRACE);
+							log.Write("插件已初始化并启用", LOG_LEVEL.INFO);
+							log.Write("自动新日志触发值："+log.RollSize+" Byte", LOG_LEVEL.INFO);
+							log.Write("日志级别："+log.LogLevel, LOG_LEVEL.INFO);
 						}
 						updateGlobalConfig();
 						//更新配置文件间隔
 						int interval = config.WMSPlugin.Global.UpdateInterval;
 						if (interval > 0)
 						{
-							log.Write("配置自动更新间隔："+interval+" 秒", LOG_LEVEL.TRACE);
+							log.Write("配置自动更新间隔："+interval+" 秒", LOG_LEVEL.INFO);
 						}
 						else
 						{
-							log.Write("配置自动更新已禁用", LOG_LEVEL.TRACE);
+							log.Write("配置自动更新已禁用", LOG_LEVEL.INFO);
 						}
 						// The heartbeat period is in milliseconds while UpdateInterval is in
 						// seconds; 30 becomes 30000. Zero or less means the server does not call
@@ -179,7 +179,7 @@ namespace Com.OBLENIX
 					StatusReport.checkServerCert = config.WMSPlugin.Global.Certificate.CheckServer;
 					if (config.WMSPlugin.Global.Certificate.Require)
 					{
-						log.Write("初始化SSL客户端证书", LOG_LEVEL.TRACE);
+						log.Write("初始化SSL客户端证书", LOG_LEVEL.INFO);
 						try
 						{
 							StatusReport.cert = CertificateLoader.Load(		config.WMSPlugin.Global.Certificate.File,		config.WMSPlugin.Global.Certificate.Format);
@@ -189,7 +189,7 @@ namespace Com.OBLENIX
 							// A certificate that fails to load is dropped with a warning, and
 							// reports go out without a client certificate instead of stopping.
 							StatusReport.cert = null;
-							log.Write("客户端证书初始化失败，请检查配置，"+e.Message, LOG_LEVEL.WARN);
+							log.Write("客户端证书初始化失败，请检查配置，"+e.Message, LOG_LEVEL.WARNING);
 						}
 					}
 					else
@@ -206,7 +206,7 @@ namespace Com.OBLENIX
 				}
 				if (config.WMSPlugin.Global.Encrypt != null && config.WMSPlugin.Global.Encrypt.Enable)
 				{
-					log.Write("初始化URL参数加密设置", LOG_LEVEL.TRACE);
+					log.Write("初始化URL参数加密设置", LOG_LEVEL.INFO);
 					try
 					{
 						StatusReport.cryptoUtil = new CryptoUtility(config.WMSPlugin.Global.Encrypt.Key, config.WMSPlugin.Global.Encrypt.IV, config.WMSPlugin.Global.Encrypt.KeySize);
@@ -216,7 +216,7 @@ namespace Com.OBLENIX
 						// If the key, IV or size is rejected, parameters are sent unencrypted
 						// until a later reload succeeds.
 						StatusReport.cryptoUtil = null;
-						log.Write("URL参数加密设置初始化失败，请检查配置，"+e.Message, LOG_LEVEL.WARN);
+						log.Write("URL参数加密设置初始化失败，请检查配置，"+e.Message, LOG_LEVEL.WARNING);
 					}
 				}
 				else
@@ -231,14 +231,14 @@ namespace Com.OBLENIX
 		/// </summary>
 		public void DisablePlugin()
 		{
-			log.Write("插件被禁用", LOG_LEVEL.TRACE);
+			log.Write("插件被禁用", LOG_LEVEL.INFO);
 			// enableFlag counts EnablePlugin calls that got past loading the config, so the shared
 			// thread, log, certificate and crypto object are torn down only when the last one is
 			// disabled.
 			StatusReport.enableFlag--;
 			if (StatusReport.enableFlag == 0)
 			{
-				log.Write("中断状态报告线程", LOG_LEVEL.TRACE);
+				log.Write("中断状态报告线程", LOG_LEVEL.INFO);
 				// Join waits for the worker to leave its loop before log is closed and set to
 				// null, because the worker writes to log up to its last line.
 				reportThread.Abort();
@@ -269,7 +269,7 @@ namespace Com.OBLENIX
 			OBLENIXConfig temp_OBLENIXConfig;
 			lock (typeof (StatusReport))
 			{
-				log.Write("刷新配置文件", LOG_LEVEL.TRACE);
+				log.Write("刷新配置文件", LOG_LEVEL.INFO);
 				try
 				{
 					temp_OBLENIXConfig = this.configManager.LoadByRegister();
@@ -326,7 +326,7 @@ namespace Com.OBLENIX
 			Com.OBLENIX.Config.StatusReport report = null;
 			//默认1秒
 			int interval = 1000;
-			log.Write("状态报告线程启动", LOG_LEVEL.TRACE);
+			log.Write("状态报告线程启动", LOG_LEVEL.INFO);
 			while(true)
 			{
 				// The thread re-reads the shared config every cycle, so a config swapped in by
@@ -343,7 +343,7 @@ namespace Com.OBLENIX
 				{
 					//取得报告周期
 					System.Threading.Thread.Sleep(interval);
-					log.Write("触发状态报告", LOG_LEVEL.TRACE);
+					log.Write("触发状态报告", LOG_LEVEL.INFO);
 					if (report.WebApp == null)
 					{
 						throw new Exception("状态报告配置错误，没有配置Web程序");
@@ -351,36 +351,36 @@ namespace Com.OBLENIX
 					WebApplication app = new WebApplication(report.WebApp);
 					if (cert != null)
 					{
-						log.Write("使用客户端证书", LOG_LEVEL.TRACE);
+						log.Write("使用客户端证书", LOG_LEVEL.INFO);
 						app.ClientCertificate = cert;
 					}
 					if (report.WebApp.Username != null && ! report.WebApp.Username.Equals(""))
 					{
-						log.Write("使用身份验证，用户名："+report.WebApp.Username+"，密码：******，域："+report.WebApp.Domain, LOG_LEVEL.TRACE);
+						log.Write("使用身份验证，用户名："+report.WebApp.Username+"，密码：******，域："+report.WebApp.Domain, LOG_LEVEL.INFO);
 					}
-					log.Write("解析自定义的 HTTP 参数", LOG_LEVEL.TRACE);
+					log.Write("解析自定义的 HTTP 参数", LOG_LEVEL.INFO);
 					// The parser takes the current crypto object on every report, so a reload that
 					// clears or replaces cryptoUtil applies to the next report.
 					paramParser.CryptoUtility = cryptoUtil;
 					if (cryptoUtil != null)
 					{
-						log.Write("URL参数加密", LOG_LEVEL.TRACE);
+						log.Write("URL参数加密", LOG_LEVEL.INFO);
 					}
 					String data = paramParser.Parse(report.WebApp.PostData);
 					if (paramParser.PromptInfo.Count > 0)
 					{
 						foreach (Object o in paramParser.PromptInfo)
 						{
-							log.Write("HTTP 参数解析提示："+o, LOG_LEVEL.WARN);
+							log.Write("HTTP 参数解析提示："+o, LOG_LEVEL.WARNING);
 						}
 						paramParser.ClearPrompt();
 					}
 					app.PostData = data;
 					app.CheckServerCert = checkServerCert;
-					log.Write("提交状态报告："+app.Url, LOG_LEVEL.TRACE);
-					log.Write("提交方法："+app.Method+"，数据：\r\n"+data, LOG_LEVEL.TRACE);
+					log.Write("提交状态报告："+app.Url, LOG_LEVEL.INFO);
+					log.Write("提交方法："+app.Method+"，数据：\r\n"+data, LOG_LEVEL.INFO);
 					String ret = app.Run();
-					log.Write("Web程序返回结果："+ret, LOG_LEVEL.TRACE);
+					log.Write("Web程序返回结果："+ret, LOG_LEVEL.INFO);
 				}
 				catch (System.Threading.ThreadAbortException)
 				{
@@ -393,7 +393,7 @@ namespace Com.OBLENIX
 					log.Write("状态报告错误："+e.Message, LOG_LEVEL.ERROR);
 				}
 			}
-			log.Write("状态报告线程退出", LOG_LEVEL.TRACE);
+			log.Write("状态报告线程退出", LOG_LEVEL.INFO);
 		}
 
 		/// <summary>

@@ -113,12 +113,12 @@ namespace Com.OBLENIX {
                 this.log.LogLevel = (LOG_LEVEL)config.WMSPlugin.Global.Log.Level;
                 this.log.WMSEventLog = this.eventLog;
                 this.log.WMSNamedValues = this.namedValues;
-                this.log.Write("插件已初始化并启用", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
-                this.log.Write("自动新日志触发值：" + this.log.RollSize + " Byte", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
-                this.log.Write("日志级别：" + this.log.LogLevel, LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+                this.log.Write("插件已初始化并启用", LOG_LEVEL.INFO);
+                this.log.Write("自动新日志触发值：" + this.log.RollSize + " Byte", LOG_LEVEL.INFO);
+                this.log.Write("日志级别：" + this.log.LogLevel, LOG_LEVEL.INFO);
 
                 // 创建在线用户列表
-                this.log.Write("初始化在线用户列表", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+                this.log.Write("初始化在线用户列表", LOG_LEVEL.INFO);
                 OnlineUserManager.Init();
 
                 lHeartbeatPeriod = 0; // 设置心跳时间
@@ -138,10 +138,10 @@ namespace Com.OBLENIX {
                 return;
             }
             // 销毁在线用户列表
-            this.log.Write("清理在线用户列表", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+            this.log.Write("清理在线用户列表", LOG_LEVEL.INFO);
             OnlineUserManager.Destory();
             // 释放日志
-            this.log.Write("插件被禁用", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+            this.log.Write("插件被禁用", LOG_LEVEL.INFO);
             this.log.Close();
             this.log = null;
         }
@@ -196,12 +196,12 @@ namespace Com.OBLENIX {
                         case WMS_EVENT_TYPE.WMS_EVENT_PLAY:
                             //记起始时间
                             user.UpdateStartTime();
-                            this.log.Write("[" + userID + "] 开始播放", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+                            this.log.Write("[" + userID + "] 开始播放", LOG_LEVEL.INFO);
                             break;
                         case WMS_EVENT_TYPE.WMS_EVENT_PAUSE:
                             // 累计播放时间
                             user.CountPlayTime();
-                            this.log.Write("[" + userID + "] 暂停播放，累计播放：" + user.PlayTime + "秒", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+                            this.log.Write("[" + userID + "] 暂停播放，累计播放：" + user.PlayTime + "秒", LOG_LEVEL.INFO);
                             break;
                         case WMS_EVENT_TYPE.WMS_EVENT_STOP:
                             // 累计播放时间
@@ -212,7 +212,7 @@ namespace Com.OBLENIX {
                             user.AbortOuterCheck();
                             // 从在线用户列表中删除
                             OnlineUserManager.Remove(userID);
-                            this.log.Write("[" + userID + "] 停止播放，总计播放：" + user.PlayTime + "秒", LOG_LEVEL.LOG_LEVEL_INFORMATIONAL);
+                            this.log.Write("[" + userID + "] 停止播放，总计播放：" + user.PlayTime + "秒", LOG_LEVEL.INFO);
                             if(user.MustSubmit) {
                                 // 由复制体来完成后续工作
                                 user.timerLog = this.log;
@@ -223,7 +223,7 @@ namespace Com.OBLENIX {
                 }
             } catch(Exception e) {
                 if(null != this.log) {
-                    this.log.Write("发生错误：" + e.Message, LOG_LEVEL.LOG_LEVEL_ERROR);
+                    this.log.Write("发生错误：" + e.Message, LOG_LEVEL.ERROR);
                 } else {
                     this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件错误：" + e.Message);
                 }
