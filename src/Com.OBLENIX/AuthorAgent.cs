@@ -79,7 +79,7 @@ namespace Com.OBLENIX
 			object instance = null;
 			serverContext.GetAndQueryIUnknownValue("WMS_SERVER_EVENT_LOG", 17, ref guid, ref instance, 0);
 			this.eventLog = (Microsoft.WindowsMediaServices.Interop.IWMSEventLog)instance;
-			eventLog.LogEvent(namedValues, Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL, 0, "授权代理插件成功初始化！");
+			eventLog.LogEvent(namedValues, Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATION, 0, "授权代理插件成功初始化！");
 		}
 
 		/// <summary>
@@ -125,7 +125,7 @@ namespace Com.OBLENIX
 
 				eventLog.LogEvent(
 					namedValues,
-					Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL,
+					Microsoft.WindowsMediaServices.Interop.WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATION,
 					0,
 					"授权代理插件成功启用！"
 					);

@@ -83,7 +83,7 @@ namespace Com.OBLENIX {
             this.eventLog = (IWMSEventLog)pEventLog;
 
             // 向事件日志中写条信息
-            this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL, 0, "播放计时插件成功初始化！");
+            this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATION, 0, "播放计时插件成功初始化！");
         }
 
         public void ShutdownPlugin() {
@@ -122,7 +122,7 @@ namespace Com.OBLENIX {
                 OnlineUserManager.Init();
 
                 lHeartbeatPeriod = 0; // 设置心跳时间
-                this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATIONAL, 0, "播放计时插件成功启用！");
+                this.eventLog.LogEvent(namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATION, 0, "播放计时插件成功启用！");
             } catch(Exception e) {
                 // Errors go to the server event log because the Logger may not have been created
                 // when the failure happened. Rethrowing tells the server that the plugin is not
