@@ -198,7 +198,7 @@ namespace Com.OBLENIX.Config.ConfigTool
 			this.varCategoryListBox.Size = new System.Drawing.Size(96, 76);
 			this.varCategoryListBox.TabIndex = 0;
 			this.toolTip1.SetToolTip(this.varCategoryListBox, "可选择的变量类型");
-			this.varCategoryListBox.SelectedIndexChanged += new System.EventHandler(this.pluginListBox_SelectedIndexChanged_1);
+			this.varCategoryListBox.SelectedIndexChanged += new System.EventHandler(this.varCategoryListBox_SelectedIndexChanged);
 			// 
 			// groupBox2
 			// 
@@ -329,7 +329,7 @@ namespace Com.OBLENIX.Config.ConfigTool
 			DialogResult = DialogResult.OK;
 		}
 
-		private void pluginListBox_SelectedIndexChanged_1(object sender, System.EventArgs e)
+		private void varCategoryListBox_SelectedIndexChanged(object sender, System.EventArgs e)
 		{
 			// Each category keeps its own list, so switching categories rebinds varListBox and
 			// drops its previous selection.

@@ -12,7 +12,7 @@ namespace Com.OBLENIX
 		// 在线播放器列表
 		private static Hashtable onlineUsers;
 		// 初始化引用计数
-		private static int flag;
+		private static int initCount;
 
 		/// <summary>
 		/// 类的构造函数
@@ -28,22 +28,22 @@ namespace Com.OBLENIX
 		{
 			// Only the first Init creates the table; later calls only increase the reference
 			// count.
-			if(onlineUsers == null && flag == 0)
+			if(onlineUsers == null && initCount == 0)
 			{
 				onlineUsers = new Hashtable(100);
 			}
-			flag++;
+			initCount++;
 		}
 
 		/// <summary>
 		/// 回收在线播放器所占的资源
 		/// </summary>
-		public static void Destory()
+		public static void Destroy()
 		{
 			// The table is cleared only when the count returns to zero, so every Init needs
-			// exactly one matching Destory.
-			flag--;
-			if(onlineUsers != null && flag == 0)
+			// exactly one matching Destroy.
+			initCount--;
+			if(onlineUsers != null && initCount == 0)
 			{
 				OnlineUser user;
 				lock(onlineUsers.SyncRoot)
@@ -78,7 +78,7 @@ namespace Com.OBLENIX
 		/// <param name="user">播放器实例</param>
 		public static void AddUser(int id, OnlineUser user)
 		{
-			// 只读一次列表，Destory 可能在另一线程中将其置空
+			// 只读一次列表，Destroy 可能在另一线程中将其置空
 			Hashtable users = onlineUsers;
 			if(users == null)
 			{

@@ -21,7 +21,7 @@ namespace Com.OBLENIX
 		/// <summary>
 		/// 全局实现正确加载/退出的计数器
 		/// </summary>
-		private static int enableFlag = 0;
+		private static int enableCount = 0;
 		/// <summary>
 		/// 全局日志记录类
 		/// </summary>
@@ -151,7 +151,7 @@ namespace Com.OBLENIX
 							reportThread.Start();
 						}
 						//添加启用计数器
-						StatusReport.enableFlag++;
+						StatusReport.enableCount++;
 						this.eventLog.LogEvent(this.namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_INFORMATION, 0, "状态报告插件成功启用！");
 						break;
 					}
@@ -159,7 +159,7 @@ namespace Com.OBLENIX
 			}
 			catch (Exception e)
 			{
-				// On failure enableFlag is not incremented, but a thread already started keeps
+				// On failure enableCount is not incremented, but a thread already started keeps
 				// running. Rethrowing tells the server that this plugin is not enabled.
 				this.eventLog.LogEvent(this.namedValues, WMS_EVENT_LOG_LEVEL.WMS_EVENT_LOG_LEVEL_ERROR, -1072884355, "插件启用错误："+e.Message);
 				throw;
@@ -232,11 +232,11 @@ namespace Com.OBLENIX
 		public void DisablePlugin()
 		{
 			log.Write("插件被禁用", LOG_LEVEL.INFO);
-			// enableFlag counts EnablePlugin calls that got past loading the config, so the shared
+			// enableCount counts EnablePlugin calls that got past loading the config, so the shared
 			// thread, log, certificate and crypto object are torn down only when the last one is
 			// disabled.
-			StatusReport.enableFlag--;
-			if (StatusReport.enableFlag == 0)
+			StatusReport.enableCount--;
+			if (StatusReport.enableCount == 0)
 			{
 				log.Write("中断状态报告线程", LOG_LEVEL.INFO);
 				// Join waits for the worker to leave its loop before log is closed and set to
@@ -266,23 +266,23 @@ namespace Com.OBLENIX
 		/// </summary>
 		public void OnHeartbeat()
 		{
-			OBLENIXConfig temp_OBLENIXConfig;
+			OBLENIXConfig newConfig;
 			lock (typeof (StatusReport))
 			{
 				log.Write("刷新配置文件", LOG_LEVEL.INFO);
 				try
 				{
-					temp_OBLENIXConfig = this.configManager.LoadByRegister();
+					newConfig = this.configManager.LoadByRegister();
 					// The new config is only published after it passes these checks, so a broken
 					// file keeps the previous settings in use. Unlike EnablePlugin, the Log
 					// section is not required here.
-					if (temp_OBLENIXConfig.WMSPlugin == null || temp_OBLENIXConfig.WMSPlugin.Global == null || temp_OBLENIXConfig.WMSPlugin.Global.StatusReport == null)
+					if (newConfig.WMSPlugin == null || newConfig.WMSPlugin.Global == null || newConfig.WMSPlugin.Global.StatusReport == null)
 					{
 						throw new Exception("配置文件错误，全局配置不完整");
 					}
 					// Assigning the reference in one step means the worker sees either the old or
 					// the new config object, never a partial one.
-					config = temp_OBLENIXConfig;
+					config = newConfig;
 					updateGlobalConfig();
 				}
 				catch (Exception e)

@@ -139,7 +139,7 @@ namespace Com.OBLENIX {
             }
             // 销毁在线用户列表
             this.log.Write("清理在线用户列表", LOG_LEVEL.INFO);
-            OnlineUserManager.Destory();
+            OnlineUserManager.Destroy();
             // 释放日志
             this.log.Write("插件被禁用", LOG_LEVEL.INFO);
             this.log.Close();

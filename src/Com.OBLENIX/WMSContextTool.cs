@@ -16,7 +16,7 @@ namespace Com.OBLENIX
 		private IWMSContext presentationCtx;
 
 		private IWMSCommandContext commandCtx;
-		private IWMSContext requextCtx;
+		private IWMSContext requestCtx;
 		private IWMSContext responseCtx;
 
 		
@@ -47,7 +47,7 @@ namespace Com.OBLENIX
 			
 			// Request and response contexts exist only with this constructor. With the
 			// two-argument one, GetHeaderLine always returns null.
-			commandCtx.GetCommandRequest(out requextCtx);
+			commandCtx.GetCommandRequest(out requestCtx);
 			commandCtx.GetCommandResponse(out responseCtx);
 		}
 
@@ -234,7 +234,7 @@ namespace Com.OBLENIX
 
 			try
 			{
-				requextCtx.GetValue(name, -1, out val, 0);
+				requestCtx.GetValue(name, -1, out val, 0);
 				
 				((IWMSHeaderLine)val).GetValue(out rs);
 
