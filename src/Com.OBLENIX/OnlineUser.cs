@@ -29,11 +29,6 @@ namespace Com.OBLENIX
 	public class OnlineUser
 	{
 		/// <summary>
-		/// 每秒的 Ticks 数
-		/// </summary>
-		private const long FIRST_BIT_WEIGHT = 10000000;
-
-		/// <summary>
 		/// 表示一次播放过程的开始时间
 		/// </summary>
 		private long startTime = 0;
@@ -126,7 +121,7 @@ namespace Com.OBLENIX
 			{
 				// Ticks are 100 ns, so dividing by 10,000,000 gives whole seconds, truncated. For
 				// example, 25,000,000 ticks reads as 2.
-				return (long)(this.playTime / FIRST_BIT_WEIGHT);
+				return this.playTime / TimeSpan.TicksPerSecond;
 			}
 		}
 
@@ -563,7 +558,7 @@ namespace Com.OBLENIX
 				// The stored index can be stale because the list shifts as players leave. The ID
 				// is compared and the list searched again on mismatch.
 				this.players.Refresh();
-				p = (IWMSPlayer)this.players[playerIndex];
+				p = this.players[playerIndex];
 			}
 			catch (Exception e1)
 			{}
@@ -602,7 +597,7 @@ namespace Com.OBLENIX
 				// a user who has left.
 				for (int i = 0; i < this.players.Count; i++)
 				{
-					if (((IWMSPlayer)this.players[i]).ID == this.playerId)
+					if (this.players[i].ID == this.playerId)
 					{
 						return i;
 					}
@@ -630,7 +625,7 @@ namespace Com.OBLENIX
 				pt = this.playTime;
 			}
 
-			return (long)(pt / FIRST_BIT_WEIGHT);
+			return pt / TimeSpan.TicksPerSecond;
 		}
 	}
 }
