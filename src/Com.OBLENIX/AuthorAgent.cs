@@ -480,23 +480,23 @@ namespace Com.OBLENIX
 
 					// 将参数转储到 HASHTABLE
 					log.Write("["+playerId+"] 解析自定义的 HTTP 参数", LOG_LEVEL.INFO);
-					UrlParamParser u = new UrlParamParser(ct);
+					UrlParamParser parser = new UrlParamParser(ct);
 					if (cryptoUtil != null) 
 					{
 						if (isAdvanced || isLicense) 
 						{
 							log.Write("["+playerId+"] URL参数加密", LOG_LEVEL.INFO);
-							u.CryptoUtility = cryptoUtil;
+							parser.CryptoUtility = cryptoUtil;
 						}
 					}
-					string postData = u.Parse(pubConf.WebApp.PostData);
-					if (u.PromptInfo.Count > 0)
+					string postData = parser.Parse(pubConf.WebApp.PostData);
+					if (parser.PromptInfo.Count > 0)
 					{
-						foreach(object o in u.PromptInfo) 
+						foreach(object o in parser.PromptInfo) 
 						{
 							log.Write("["+playerId+"] 解析提示："+o.ToString(), LOG_LEVEL.WARNING);
 						}
-						u.ClearPrompt();
+						parser.ClearPrompt();
 					}
 					log.Write("["+playerId+"] 提交 Web 程序："+pubConf.WebApp.Url, LOG_LEVEL.INFO);
 					log.Write("["+playerId+"] 提交方法："+pubConf.WebApp.Method+"，数据：\r\n"+postData, LOG_LEVEL.INFO);
@@ -550,22 +550,22 @@ namespace Com.OBLENIX
 							}
 							else 
 							{
-								OnlineUser u1;
-								u1 = new OnlineUser(playerId, u);
-								u1.CheckerConfig = gp.AuthorAgent.Checker;
-								u1.TimerConfig = gp.AuthorAgent.Timer;
-								u1.checkerLog = userLog;
+								OnlineUser onlineUser;
+								onlineUser = new OnlineUser(playerId, parser);
+								onlineUser.CheckerConfig = gp.AuthorAgent.Checker;
+								onlineUser.TimerConfig = gp.AuthorAgent.Timer;
+								onlineUser.checkerLog = userLog;
 								if (isAdvanced || isLicense)
 								{
-									u1.ClientCertificate = cert;
+									onlineUser.ClientCertificate = cert;
 									if (config.WMSPlugin.Global.Certificate != null)
 									{
-										u1.CheckServerCert = config.WMSPlugin.Global.Certificate.CheckServer;
+										onlineUser.CheckServerCert = config.WMSPlugin.Global.Certificate.CheckServer;
 									}
 								}
 								try 
 								{
-									OnlineUserManager.AddUser(playerId, u1);
+									OnlineUserManager.AddUser(playerId, onlineUser);
 								}
 								catch (Exception e) 
 								{
@@ -576,7 +576,7 @@ namespace Com.OBLENIX
 								{
 									log.Write("["+playerId+"] 需要播放计时", LOG_LEVEL.INFO);
 									// 必须在OnMediaCompleted和OnMediaError提交参数
-									u1.MustSubmit = true;
+									onlineUser.MustSubmit = true;
 								}
 
 								if (hasInnerCheck)
@@ -598,8 +598,8 @@ namespace Com.OBLENIX
 										}
 										if (validTime > 0)
 										{
-											u1.ValidPlayTime = validTime;
-											u1.StartInnerCheck();
+											onlineUser.ValidPlayTime = validTime;
+											onlineUser.StartInnerCheck();
 										}
 									}
 								}
@@ -608,7 +608,7 @@ namespace Com.OBLENIX
 								{
 									log.Write("["+playerId+"] 需要外部定时检查", LOG_LEVEL.INFO);
 									// 外部定时提交
-									u1.StartOuterCheck();
+									onlineUser.StartOuterCheck();
 								}
 							}
 						}

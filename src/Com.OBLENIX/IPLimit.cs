@@ -269,16 +269,15 @@ namespace Com.OBLENIX
                     publishPointConfig = configManager.QueryPublishPointConfig(publishPoint, 0);
                 }
 
-                // This local shadows the config field and holds only this publishing point's
-                // IPLimit section.
-                Config.IPLimit config = publishPointConfig.IPLimit;
-                if (config == null)
+                // Only this publishing point's IPLimit section.
+                Config.IPLimit ipLimitConfig = publishPointConfig.IPLimit;
+                if (ipLimitConfig == null)
                 {
                     throw new System.Exception("发布点配置错误，未包含<IPLimit>项");
                 }
 
                 // 初始化 IPControl 并进行 IP 控制
-                IPControl ipControl = new IPControl(config);
+                IPControl ipControl = new IPControl(ipLimitConfig);
                 if (ipControl.Permit(clientIP))
                 { // 允许 用户访问
                     log.Write("[" + playerId + "] 允许连接，" + ipControl.Info, LOG_LEVEL.INFO);
