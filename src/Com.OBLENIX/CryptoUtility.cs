@@ -64,11 +64,11 @@ namespace Com.OBLENIX
 			try
 			{
 				// 创建之前对密钥和初始化向量所指定的加密算法
-				ICryptoTransform des = aes.CreateEncryptor();
+				ICryptoTransform encryptor = aes.CreateEncryptor();
 				// 对字符串按照 GB2312 编码后的数组数据
 				byte[] bcode = Encoding.GetEncoding("gb2312").GetBytes(data);
 				// 对加密算法进行字节流加密
-				byte[] fcode = des.TransformFinalBlock(bcode, 0, bcode.Length);
+				byte[] fcode = encryptor.TransformFinalBlock(bcode, 0, bcode.Length);
 				return Convert.ToBase64String(fcode);
 			}
 			catch(Exception e)
@@ -92,11 +92,11 @@ namespace Com.OBLENIX
 			try
 			{
 				// 创建之前对密钥和初始化向量所指定的加密算法
-				ICryptoTransform des = aes.CreateDecryptor();
+				ICryptoTransform decryptor = aes.CreateDecryptor();
 				// 直接对原数据按Base64解密后的字节流进行解密
 				byte[] fcode = Convert.FromBase64String(data);
 				// 对数据按GB2312进行解码
-				byte[] bcode = des.TransformFinalBlock(fcode, 0, fcode.Length);
+				byte[] bcode = decryptor.TransformFinalBlock(fcode, 0, fcode.Length);
 				return Encoding.GetEncoding("gb2312").GetString(bcode);
 			}
 			catch(Exception e)
